@@ -14,7 +14,7 @@ namespace solratra
         private string myfromtext = "";
         private string myuser = "";
         private string mypsw = "";
-        private int myport = 0;
+        private int myport = 25;
         private bool myssl = false;
 
         private string[] strArray;

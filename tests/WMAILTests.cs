@@ -107,6 +107,13 @@ namespace solratra
         }
 
         [Fact]
+        public void SinPuertoUsaElPuerto25()
+        {
+            Assert.Equal("", Iniciar("127.0.0.1;me@example.com").EnviarCorreo());
+            Assert.Single(Recibidos());
+        }
+
+        [Fact]
         public void ErroresSmtpComoTexto()
         {
             Assert.NotEqual("", Iniciar("127.0.0.1;me@example.com;Yo;;;2599;false").EnviarCorreo());
