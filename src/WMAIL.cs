@@ -53,9 +53,8 @@ namespace solratra
             }
 
             System.IO.StreamReader myfile=new System.IO.StreamReader(".\\twmail.conf");
-            parameters=DesEncriptar(myfile.ReadToEnd());
-
-            myfile.Close();
+            try { parameters=DesEncriptar(myfile.ReadToEnd()); }
+            finally { myfile.Close(); }
 
             myssl=false;
             strArray = parameters.Split(";".ToCharArray());
@@ -75,6 +74,7 @@ namespace solratra
 
         public string EnviarCorreo()
         {
+            creturn="";
 	        if (!(initwmail))
 	        {
 		        creturn=creturn+"No ha iniciado WMail";
@@ -103,7 +103,7 @@ namespace solratra
             
             try
 	        {
-		        if (myto.IndexOf(";")>0)
+		        if (myto.IndexOf(";")>-1)
 		        {
 			        string[] stremail=myto.Split(";".ToCharArray());
 
@@ -111,13 +111,17 @@ namespace solratra
                     {
                         mylfrom = stremail[contador];
                         if (!string.IsNullOrEmpty(mylfrom))
-                            mmessage.To.Add(mylfrom);
+                        {
+                            try { mmessage.To.Add(mylfrom); }
+                            catch (Exception ex) { creturn=creturn+mylfrom+": "+ex.Message+CRLF; }
+                        }
                     }
 		        }
-		        mmessage.To.Add(myto);
+		        else mmessage.To.Add(myto);
 	        }	
-            catch	
+            catch (Exception ex)
 	        {
+                creturn=creturn+myto+": "+ex.Message+CRLF;
 	        }
 
             mmessage.Subject=mysubject;
@@ -127,7 +131,7 @@ namespace solratra
 	        {
 		        if (!string.IsNullOrEmpty(mycc))
 		        {
-			        if (mycc.IndexOf(";")>0)
+			        if (mycc.IndexOf(";")>-1)
 			        {
 				        string [] streamil=mycc.Split(";".ToCharArray());
 
@@ -135,21 +139,25 @@ namespace solratra
                         {
                             mylfrom = streamil[contador];
                             if (!string.IsNullOrEmpty(mylfrom))
-                                mmessage.CC.Add(mylfrom);
+                            {
+                                try { mmessage.CC.Add(mylfrom); }
+                                catch (Exception ex) { creturn=creturn+mylfrom+": "+ex.Message+CRLF; }
+                            }
                         }
 			        }
-			        mmessage.CC.Add(mycc);
+			        else mmessage.CC.Add(mycc);
 		        }
 	        }
-	        catch	
+	        catch (Exception ex)
 	        {
+		        creturn=creturn+mycc+": "+ex.Message+CRLF;
 	        }
 
 	        try
             {
                 if (!string.IsNullOrEmpty(mybcc))
 		        {
-			        if (mybcc.IndexOf(";")>0)
+			        if (mybcc.IndexOf(";")>-1)
 			        {
 				        string [] streamil=mybcc.Split(";".ToCharArray());
 
@@ -157,21 +165,25 @@ namespace solratra
                         {
                             mylfrom = streamil[contador];
                             if (!string.IsNullOrEmpty(mylfrom))
-                                mmessage.Bcc.Add(mylfrom);
+                            {
+                                try { mmessage.Bcc.Add(mylfrom); }
+                                catch (Exception ex) { creturn=creturn+mylfrom+": "+ex.Message+CRLF; }
+                            }
                         }
 			        }
-			        mmessage.Bcc.Add(mybcc);
+			        else mmessage.Bcc.Add(mybcc);
 		        }
 	        }
-	        catch	
+	        catch (Exception ex)
 	        {
+		        creturn=creturn+mybcc+": "+ex.Message+CRLF;
 	        }
 	        
 	        if (!string.IsNullOrEmpty(myattach))
 	        {
 		        try	
 		        {
-			        if (myattach.IndexOf(";")>0)
+			        if (myattach.IndexOf(";")>-1)
 			        {
 				        string [] streamil=myattach.Split(";".ToCharArray());
 
@@ -180,17 +192,24 @@ namespace solratra
                             mylfrom = streamil[contador];
 				            if (!string.IsNullOrEmpty(mylfrom))	
 				            {
-					            Attachment mattach = new Attachment(mylfrom);
-					            mmessage.Attachments.Add(mattach);
+					            try
+					            {
+						            Attachment mattach = new Attachment(mylfrom);
+						            mmessage.Attachments.Add(mattach);
+					            }
+					            catch (Exception ex) { creturn=creturn+mylfrom+": "+ex.Message+CRLF; }
 				            }	        
                         }
 			        }
-
-			        Attachment mattach1 =new Attachment(myattach);
-			        mmessage.Attachments.Add(mattach1);
+			        else
+			        {
+				        Attachment mattach1 =new Attachment(myattach);
+				        mmessage.Attachments.Add(mattach1);
+			        }
 		        }
-		        catch	
+		        catch (Exception ex)
 		        {
+			        creturn=creturn+myattach+": "+ex.Message+CRLF;
 		        }
 	        }
 			
@@ -222,7 +241,13 @@ namespace solratra
                 creturn = creturn + ex.Source + CRLF;
                 creturn = creturn + ex.StatusCode + CRLF;
 	        }
+	        catch (InvalidOperationException ex)
+	        {
+		        creturn=creturn+ex.Message+CRLF;
+	        }
 
+            mmessage.Dispose();
+            client.Dispose();
             return creturn;
         }
 

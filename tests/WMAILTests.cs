@@ -79,6 +79,18 @@ namespace solratra
         }
 
         [Fact]
+        public void DireccionesMalasSeInformanSinPerderLasDemas()
+        {
+            WMAIL mymail = Iniciar("127.0.0.1;me@example.com;Yo;;;25;false");
+            mymail.myto = ";a@example.com;mala;b@example.com";
+            mymail.mycc = "otra";
+            string resultado = mymail.EnviarCorreo();
+            Assert.StartsWith("mala: ", resultado);
+            Assert.Contains("otra: ", resultado);
+            Assert.Contains("X-RcptTo: a@example.com, b@example.com\n", Assert.Single(Recibidos()));
+        }
+
+        [Fact]
         public void GuardasNoEnvian()
         {
             Assert.StartsWith("No ha iniciado", new WMAIL().EnviarCorreo());
