@@ -53,8 +53,14 @@ namespace solratra
             }
 
             System.IO.StreamReader myfile=new System.IO.StreamReader(".\\twmail.conf");
-            try { parameters=DesEncriptar(myfile.ReadToEnd()); }
-            finally { myfile.Close(); }
+            try
+            {
+                parameters=DesEncriptar(myfile.ReadToEnd());
+            }
+            finally
+            {
+                myfile.Close();
+            }
 
             myssl=false;
             strArray = parameters.Split(";".ToCharArray());
@@ -112,12 +118,16 @@ namespace solratra
                         mylfrom = stremail[contador];
                         if (!string.IsNullOrEmpty(mylfrom))
                         {
-                            try { mmessage.To.Add(mylfrom); }
+                            try
+                            {
+                                mmessage.To.Add(mylfrom);
+                            }
                             catch (Exception ex) { creturn=creturn+mylfrom+": "+ex.Message+CRLF; }
                         }
                     }
 		        }
-		        else mmessage.To.Add(myto);
+		        else
+		            mmessage.To.Add(myto);
 	        }	
             catch (Exception ex)
 	        {
@@ -140,12 +150,16 @@ namespace solratra
                             mylfrom = streamil[contador];
                             if (!string.IsNullOrEmpty(mylfrom))
                             {
-                                try { mmessage.CC.Add(mylfrom); }
+                                try
+                                {
+                                    mmessage.CC.Add(mylfrom);
+                                }
                                 catch (Exception ex) { creturn=creturn+mylfrom+": "+ex.Message+CRLF; }
                             }
                         }
 			        }
-			        else mmessage.CC.Add(mycc);
+			        else
+			            mmessage.CC.Add(mycc);
 		        }
 	        }
 	        catch (Exception ex)
@@ -166,12 +180,16 @@ namespace solratra
                             mylfrom = streamil[contador];
                             if (!string.IsNullOrEmpty(mylfrom))
                             {
-                                try { mmessage.Bcc.Add(mylfrom); }
+                                try
+                                {
+                                    mmessage.Bcc.Add(mylfrom);
+                                }
                                 catch (Exception ex) { creturn=creturn+mylfrom+": "+ex.Message+CRLF; }
                             }
                         }
 			        }
-			        else mmessage.Bcc.Add(mybcc);
+			        else
+			            mmessage.Bcc.Add(mybcc);
 		        }
 	        }
 	        catch (Exception ex)
