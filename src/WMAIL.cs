@@ -143,11 +143,11 @@ namespace solratra
 		        {
 			        if (mycc.IndexOf(";")>-1)
 			        {
-				        string [] streamil=mycc.Split(";".ToCharArray());
+				        string [] stremail=mycc.Split(";".ToCharArray());
 
-                        for (int contador = 0; contador < streamil.Length; contador++)
+                        for (int contador = 0; contador < stremail.Length; contador++)
                         {
-                            mylfrom = streamil[contador];
+                            mylfrom = stremail[contador];
                             if (!string.IsNullOrEmpty(mylfrom))
                             {
                                 try
@@ -173,11 +173,11 @@ namespace solratra
 		        {
 			        if (mybcc.IndexOf(";")>-1)
 			        {
-				        string [] streamil=mybcc.Split(";".ToCharArray());
+				        string [] stremail=mybcc.Split(";".ToCharArray());
 
-                        for (int contador = 0; contador < streamil.Length; contador++)
+                        for (int contador = 0; contador < stremail.Length; contador++)
                         {
-                            mylfrom = streamil[contador];
+                            mylfrom = stremail[contador];
                             if (!string.IsNullOrEmpty(mylfrom))
                             {
                                 try
@@ -203,11 +203,11 @@ namespace solratra
 		        {
 			        if (myattach.IndexOf(";")>-1)
 			        {
-				        string [] streamil=myattach.Split(";".ToCharArray());
+				        string [] stremail=myattach.Split(";".ToCharArray());
 
-                        for (int contador = 0; contador < streamil.Length; contador++)
+                        for (int contador = 0; contador < stremail.Length; contador++)
                         {
-                            mylfrom = streamil[contador];
+                            mylfrom = stremail[contador];
 				            if (!string.IsNullOrEmpty(mylfrom))	
 				            {
 					            try
